@@ -142,7 +142,13 @@ internal static class Program
                 return p.ExitCode;
             }
         }
-        catch { return -1; }
+        catch (Exception ex)
+        {
+            // The process could not be started (blocked, or not runnable): the log keeps the
+            // command and the reason, so the dialog that follows points at a record of why.
+            try { File.WriteAllText(logFile, exe + args + "\r\n" + ex, new UTF8Encoding(false)); } catch { }
+            return -1;
+        }
     }
 
     /// <summary>pythonw.exe 同目录下有 python.exe 就用它，没有就还是用原路径。</summary>

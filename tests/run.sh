@@ -46,6 +46,8 @@ run "job 4: no Python is reported" 1 "EVA 运行环境缺失" "" true
 new job5-bundled; bundle; gui 0; rm "$c/python/Lib/site-packages/edge_tts.py"
 run "job 5: missing packages of the bundled Python" 2 "EVA 运行环境不完整" "" \
   "grep -q edge_tts $log && ! grep -q 'gui out' $log"
+new job5-unstartable; bundle; gui 0; chmod -x "$c/python/python.exe"
+run "job 5: a Python that can't be started leaves the reason in the log" 2 "EVA 运行环境不完整" "" "grep -q Exception $log"
 new job5-system; gui 0; fake p/pythonw.exe python3
 run "job 5: missing packages of a system Python" 2 "EVA 缺少依赖" "$c/p" "grep -q 'No module named' $log"
 new job6; bundle; gui 3
