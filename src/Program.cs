@@ -190,14 +190,14 @@ internal static class Program
         }
 
         // 常见安装目录
-        string la = Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? "";
+        string localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? "";
         // FindUnder returns the first matching folder in directory enumeration order, not
         // necessarily the newest version.
-        string g = FindUnder(Path.Combine(la, "Programs\\Python"));
-        if (g != null) return g;
-        g = FindUnder(Environment.GetEnvironmentVariable("ProgramFiles") ?? "");
-        if (g != null) return g;
-        p = Path.Combine(la, "Python\\bin\\pythonw.exe");
+        string found = FindUnder(Path.Combine(localAppData, "Programs\\Python"));
+        if (found != null) return found;
+        found = FindUnder(Environment.GetEnvironmentVariable("ProgramFiles") ?? "");
+        if (found != null) return found;
+        p = Path.Combine(localAppData, "Python\\bin\\pythonw.exe");
         if (File.Exists(p)) return p;
         return null;
     }
