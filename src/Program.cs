@@ -180,7 +180,7 @@ internal static class Program
             p = Path.Combine(dir, "pythonw.exe");
             // Paths under WindowsApps are skipped because that pythonw.exe is only a store alias
             // and cannot run here.
-            if (File.Exists(p) && p.ToLowerInvariant().IndexOf("\\windowsapps\\") < 0) return p;   // WindowsApps 的是快捷方式，用不上
+            if (File.Exists(p) && p.ToLowerInvariant().IndexOf("\\windowsapps\\") < 0) return p;
         }
         foreach (var d in parts)
         {
